@@ -482,9 +482,8 @@ namespace Cyvanix.AppSteroid {
                         return;
                     }
                     foreach(string userId in userIds) {
-                        // A substring match drops any line that contains the Id, not only exact
-                        // matches. For example, removing "12" also drops "123".
-                        if(userId.Contains(user.Id)) {
+                        // Only the line equal to the Id is dropped.
+                        if(userId == user.Id) {
                             continue;
                         }
                         writeText += userId + "\n";
@@ -499,11 +498,11 @@ namespace Cyvanix.AppSteroid {
         /// </summary>
         /// <param name="user">非表示にするユーザー</param>
         public static void AddHiddenUser(User user){
-            // The Id is added to memory only once. The event still fires and the file append still
-            // runs on a repeat call, so the file can hold the same Id more than once.
-            if(!HiddenUsers.Contains(user.Id)) {
-                HiddenUsers.Add(user.Id);
+            // Adding an Id already hidden changes nothing: no event and no second line in the file.
+            if(HiddenUsers.Contains(user.Id)) {
+                return;
             }
+            HiddenUsers.Add(user.Id);
             if(OnHiddenUserAdded != null) {
                 OnHiddenUserAdded(user);
             }

@@ -267,9 +267,8 @@ namespace Cyvanix.AppSteroid
                         }
                         return;
                     }
-                    // Passing Type.None removes only notices whose type is None, not every notice.
-                    // Use DeleteAllUserActions to remove everything.
-                    UserActions.RemoveAll(x => x.type == type);
+                    // Type.None means no narrowing, so it removes every notice.
+                    UserActions.RemoveAll(x => type == Type.None || x.type == type);
                     SaveUserActions ();
 
                     Cyvanix.AppSteroid.Util.Dispatcher.Invoke (() => callback (null));
@@ -325,11 +324,12 @@ namespace Cyvanix.AppSteroid
                     }
 
                     // Contains uses UserAction equality, so a duplicate is neither added nor
-                    // saved. This method never invokes its callback.
+                    // saved. Either way the callback gets null.
                     if (!UserActions.Contains(userAction)) {
                         UserActions.Add (userAction);
                         SaveUserActions ();
                     }
+                    Cyvanix.AppSteroid.Util.Dispatcher.Invoke (() => callback (null));
                 }
             }).Start ();
         }

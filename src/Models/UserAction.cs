@@ -63,9 +63,8 @@ namespace Cyvanix.AppSteroid.Models
 		{
 			Dictionary<string, object> dict = new Dictionary<string, object> ();
 			dict.Add ("id", Id);
-			// Written with the current culture's format; DictionaryToUserAction reads it back with
-			// DateTime.Parse, which expects a matching culture.
-			dict.Add ("created_at", CreatedAt.ToString ());
+			// Written culture-invariantly (round-trip format), as DictionaryToUserAction reads it.
+			dict.Add ("created_at", CreatedAt.ToString ("o", System.Globalization.CultureInfo.InvariantCulture));
 			dict.Add ("type", (int)type);
 			dict.Add ("info", Info);
 			return dict;
@@ -81,10 +80,9 @@ namespace Cyvanix.AppSteroid.Models
 			try {
 				UserAction userAction = new UserAction();
 				if (dictionary.Contains("id")) userAction.Id = (string)dictionary["id"];
-				if (dictionary.Contains("created_at")) userAction.CreatedAt = DateTime.Parse((string)dictionary["created_at"]);
-				// The type is unboxed as long, so a stored value must arrive as a long, as parsed
-				// JSON numbers do; an int from ToDicionary makes the cast throw.
-				if (dictionary.Contains("type")) userAction.type = (FASUserAction.Type)(long)dictionary["type"];
+				if (dictionary.Contains("created_at")) userAction.CreatedAt = DateTime.Parse((string)dictionary["created_at"], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
+				// Any integral number: a long from parsed JSON or an int from ToDicionary.
+				if (dictionary.Contains("type")) userAction.type = (FASUserAction.Type)Convert.ToInt64(dictionary["type"]);
 				if (dictionary.Contains ("info")) {
 					IDictionary infoDict = (IDictionary)dictionary ["info"];
 					// Only the sharing key is copied out of info; any other entries are dropped.

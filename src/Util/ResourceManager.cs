@@ -6,6 +6,7 @@ using System.IO;
 using System;
 using System.Linq;
 using System.Threading;
+using LogLevelType = Cyvanix.AppSteroid.FASConfig.LogLevels;
 
 namespace Cyvanix.AppSteroid.Util {
 	public class ResourceManager : MonoBehaviour {
