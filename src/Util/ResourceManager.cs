@@ -604,6 +604,7 @@ namespace Cyvanix.AppSteroid.Util {
 					textureDetail.referenceCount--;
 					if (textureDetail.referenceCount < 1)
 					{
+						ResourceManager.textureTotalMemSizeKB -= textureDetail.memSizeKB;
 						UnityEngine.Object.Destroy(textureDetail.texture);
 						this.textures.Remove(url);
 					}
