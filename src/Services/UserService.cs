@@ -35,7 +35,7 @@ namespace Cyvanix.AppSteroid.Services {
 			Dictionary<string, object> body = new Dictionary<string, object> {
 				{ "app_id", appId }, { "name", userName }, { "description", description }, { "profile_image", EncodeImage (profileImage) }
 			};
-			Send (HttpMethod.Post, "users", body, json => User.ParseUserDictionary ((IDictionary)json), CacheAccount ((user, error) => {
+			Send (HttpMethod.Post, "users", body, ParseUser, CacheAccount ((user, error) => {
 				if (user != null) SaveSignUpUser (user);
 				callback (user, error);
 			}));
@@ -84,7 +84,7 @@ namespace Cyvanix.AppSteroid.Services {
 		}
 
 		public void GetAccount (Action<User, Error> callback) {
-			Send (HttpMethod.Get, "account", null, json => User.ParseUserDictionary ((IDictionary)json), CacheAccount (callback));
+			Send (HttpMethod.Get, "account", null, ParseUser, CacheAccount (callback));
 		}
 
 		public void GetAccountFromCache (Action<User, Error> callback) {
@@ -100,20 +100,20 @@ namespace Cyvanix.AppSteroid.Services {
 			Dictionary<string, object> body = new Dictionary<string, object> {
 				{ "name", name }, { "description", description }, { "profile_image", EncodeImage (profileImage) }
 			};
-			Send (new HttpMethod ("PATCH"), "account", body, json => User.ParseUserDictionary ((IDictionary)json), CacheAccount (callback));
+			Send (new HttpMethod ("PATCH"), "account", body, ParseUser, CacheAccount (callback));
 		}
 
 		public void SendStats (uint launchCount, uint launchTime, Action<User, Error> callback) {
 			Dictionary<string, object> body = new Dictionary<string, object> { { "launch_count", launchCount }, { "launch_time", launchTime } };
-			Send (HttpMethod.Post, "account/stats", body, json => User.ParseUserDictionary ((IDictionary)json), callback);
+			Send (HttpMethod.Post, "account/stats", body, ParseUser, callback);
 		}
 
 		public void GetUser (string id, Action<User, Error> callback) {
-			Send (HttpMethod.Get, "users/" + Uri.EscapeDataString (id), null, json => User.ParseUserDictionary ((IDictionary)json), callback);
+			Send (HttpMethod.Get, "users/" + Uri.EscapeDataString (id), null, ParseUser, callback);
 		}
 
 		public void GetOfficialUser (Action<User, Error> callback) {
-			Send (HttpMethod.Get, "official_user", null, json => User.ParseUserDictionary ((IDictionary)json), callback);
+			Send (HttpMethod.Get, "official_user", null, ParseUser, callback);
 		}
 
 		/// <summary>The first page of the users linked with that SNS uid and provider.</summary>
@@ -158,6 +158,10 @@ namespace Cyvanix.AppSteroid.Services {
 		private void StopRefresh () {
 			if (refreshTimer != null) refreshTimer.Dispose ();
 			refreshTimer = null;
+		}
+
+		private static User ParseUser (object json) {
+			return User.ParseUserDictionary ((IDictionary)json);
 		}
 
 		private static string EncodeImage (Texture2D image) {

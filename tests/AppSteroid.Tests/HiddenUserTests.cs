@@ -20,12 +20,18 @@ namespace AppSteroid.Tests
             return new User(string.Empty, id, string.Empty, string.Empty);
         }
 
-        /// <summary>What LoadHiddenUsers reads back after a restart, once the background writes are done.</summary>
-        static IEnumerable<string> LoadAfterRestart()
+        /// <summary>The background threads write the file in no set order: this waits for them.</summary>
+        static void WaitForTheFile()
         {
             Thread.Sleep(300);
+        }
+
+        /// <summary>What LoadHiddenUsers reads back after a restart, sorted.</summary>
+        static IEnumerable<string> LoadAfterRestart()
+        {
+            WaitForTheFile();
             FASUser.HiddenUsers.Clear();
-            return Host.Wait<List<User>>(FASUser.LoadHiddenUsers).Select(user => user.Id);
+            return Host.Wait<List<User>>(FASUser.LoadHiddenUsers).Select(user => user.Id).OrderBy(id => id);
         }
 
         [Fact]
@@ -40,10 +46,11 @@ namespace AppSteroid.Tests
             FASUser.OnHiddenUserAdded -= handler;
             Assert.Equal(new[] { "7", "8", "9" }, added);
 
+            WaitForTheFile();
             FASUser.RemoveHiddenUser(Hidden("8"));
             Assert.Equal(new[] { "7", "9" }, FASUser.HiddenUsers);
             Assert.Equal(new[] { "7", "9" }, LoadAfterRestart());
-            Assert.Equal(new[] { "7", "9" }, FASUser.HiddenUsers);
+            Assert.Equal(new[] { "7", "9" }, FASUser.HiddenUsers.OrderBy(id => id));
 
             FASUser.ClearHiddenUsers();
             Assert.Empty(FASUser.HiddenUsers);
@@ -55,7 +62,7 @@ namespace AppSteroid.Tests
         {
             FASUser.AddHiddenUser(Hidden("12"));
             FASUser.AddHiddenUser(Hidden("123"));
-            Thread.Sleep(300);
+            WaitForTheFile();
             FASUser.RemoveHiddenUser(Hidden("12"));
             Assert.Equal(new[] { "123" }, LoadAfterRestart());
         }
