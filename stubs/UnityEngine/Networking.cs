@@ -24,7 +24,7 @@ namespace UnityEngine
             });
         }
 
-        internal static byte[] Download(string url)
+        static byte[] Download(string url)
         {
             Uri uri = new Uri(url);
             return uri.IsFile ? File.ReadAllBytes(uri.LocalPath) : http.GetByteArrayAsync(uri).GetAwaiter().GetResult();
@@ -38,26 +38,22 @@ namespace UnityEngine
 
 namespace UnityEngine.Experimental.Networking
 {
+    /// <summary>Sends through a WWW, the stand-in's one download.</summary>
     public class UnityWebRequest : IDisposable
     {
         string url;
+        WWW www;
 
-        public string error { get; private set; }
+        public string error { get { return www.error; } }
         public bool isError { get { return error != null; } }
-        public DownloadHandler downloadHandler { get; } = new DownloadHandler();
+        public DownloadHandler downloadHandler { get { return new DownloadHandler { data = www.bytes }; } }
 
         public static UnityWebRequest Get(string uri) { return new UnityWebRequest { url = uri }; }
 
         public AsyncOperation Send()
         {
-            AsyncOperation operation = new AsyncOperation();
-            Task.Run(() =>
-            {
-                try { downloadHandler.data = WWW.Download(url); }
-                catch (Exception e) { error = e.Message; }
-                operation.isDone = true;
-            });
-            return operation;
+            www = new WWW(url);
+            return www;
         }
 
         public void Dispose() { }
