@@ -368,13 +368,18 @@ namespace Cyvanix.AppSteroid
                 List<UserAction> userActions = new List<UserAction> ();
 
                 // The file is expected to hold a JSON array of objects. Entries that
-                // DictionaryToUserAction rejects with null are skipped.
-                IList arrays = (IList)Json.Deserialize (json);
-                foreach (IDictionary dict in arrays) {
-                    UserAction userAction = UserAction.DictionaryToUserAction (dict);
-                    if (userAction != null) {
-                        userActions.Add (userAction);
+                // DictionaryToUserAction rejects with null are skipped; a file that is empty,
+                // truncated or no such array gives the notices read before the fault.
+                try {
+                    IList arrays = (IList)Json.Deserialize (json);
+                    foreach (IDictionary dict in arrays) {
+                        UserAction userAction = UserAction.DictionaryToUserAction (dict);
+                        if (userAction != null) {
+                            userActions.Add (userAction);
+                        }
                     }
+                } catch (Exception e) {
+                    Debug.LogException (e);
                 }
                 Cyvanix.AppSteroid.Util.Dispatcher.Invoke (() => callback(userActions));
             }).Start();

@@ -140,7 +140,7 @@ namespace Cyvanix.AppSteroid.Util {
 		}
 
 		public void TextureFromCacheOrDownloadOrMemory(string url, bool autoRelease, int width, int height, bool mipmap, bool readable, TextureLoadedCallback callback) {
-			if (Application.platform == RuntimePlatform.OSXEditor || Application.platform == RuntimePlatform.WindowsEditor) {
+			if (Application.platform != RuntimePlatform.Android) {
 				StartCoroutine (LoadTextureCoroutine(url, autoRelease, mipmap, readable, callback));
 			} else {
 				StartCoroutine(LoadShrinkedTexture(url, autoRelease, width, height, mipmap, readable, callback));
@@ -175,7 +175,7 @@ namespace Cyvanix.AppSteroid.Util {
 
 			loadingTextureUrls.Add (shrinkedFilePath);
 
-			while (currentThreadCount > maxThreadCount) {
+			while (currentThreadCount >= maxThreadCount) {
 				yield return 1;
 			}
 			currentThreadCount++;
@@ -229,9 +229,11 @@ namespace Cyvanix.AppSteroid.Util {
 							Debug.LogError ("###### www.error : " + www.error);
 						}
 						if (www.error.IndexOf ("An SSL error") >= 0) {
+							www.Dispose ();
 							callback (null, false);
 							yield break;
 						}
+						www.Dispose ();
 						yield return new WaitForSeconds(0.5f);
 						StartCoroutine(LoadShrinkedTexture(url, autoRelease, width, height, mipmap, readable, callback));
 						yield break;
@@ -335,7 +337,7 @@ namespace Cyvanix.AppSteroid.Util {
 				}
 
 				Texture2D texture = new Texture2D (4, 4);
-				texture.Apply (mipmap, readable);
+				texture.Apply (mipmap, !readable);
 				if (!texture.LoadImage (fileData)) {
 					Debug.LogError ("texture.LoadImage Error");
 					File.Delete (shrinkedFilePath);
@@ -394,6 +396,7 @@ namespace Cyvanix.AppSteroid.Util {
 			} else {
 				callback (false);
 			}
+			www.Dispose ();
 
 			currentDownloadingCount--;
 			downloadingList.Remove (url);
@@ -465,7 +468,7 @@ namespace Cyvanix.AppSteroid.Util {
 				callback (textureDetail.texture, true);
 
 			} else {
-				if (www.error.IndexOf ("An SSL error") >= 0) {
+				if (www.error != null && www.error.IndexOf ("An SSL error") >= 0) {
 					callback (null, false);
 				} else {
 					callback (null, true);
@@ -564,6 +567,10 @@ namespace Cyvanix.AppSteroid.Util {
 					}
 
 					TextureDetails textureDetails = textures [sortedList [i].Key];
+					// Only textures loaded with autoRelease are released here; the others stay until ReleaseTexture.
+					if (!textureDetails.autoRelease) {
+						continue;
+					}
 
 					ResourceManager.textureTotalMemSizeKB = ResourceManager.textureTotalMemSizeKB - sortedList [i].Value.memSizeKB;
 					if (FASConfig.Instance.logLevel <= LogLevelType.Debug) {

@@ -32,7 +32,9 @@ namespace UnityEngine
         /// <summary>A full mip chain, as a texture made with (width, height) has.</summary>
         public int mipmapCount { get { return 1 + (int)Math.Log2(Math.Max(1, Math.Max(width, height))); } }
 
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+        public bool isReadable { get; private set; } = true;
+
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { isReadable = !makeNoLongerReadable; }
 
         /// <summary>Takes a PNG and its size from its header; false for bytes that are no PNG.</summary>
         public bool LoadImage(byte[] data)

@@ -72,7 +72,7 @@ namespace AppSteroid.Tests
         }
 
         [Fact]
-        public void OnADevice_TheWidthAndHeightOverloadLoadsTheAndroidShrinkedCopy()
+        public void OnADevice_TheWidthAndHeightOverloadLoadsAShrinkedCopyOnAndroidOnly()
         {
             string url = Png(32);
             Application.platform = RuntimePlatform.Android;
@@ -83,6 +83,10 @@ namespace AppSteroid.Tests
                 string shrinked = Path.GetFileNameWithoutExtension(FASUtility.UrlToHash(url)) + "_r_16x16.png";
                 Assert.True(ImageCache.IsExist(shrinked));
                 Assert.Same(texture, Host.Wait<Texture2D>(done => manager.TextureFromCacheOrDownloadOrMemory(url, true, 16, 16, false, true, done)));
+                Assert.True(texture.isReadable);
+
+                Application.platform = RuntimePlatform.IPhonePlayer;
+                Assert.Equal(32, Host.Wait<Texture2D>(done => manager.TextureFromCacheOrDownloadOrMemory(Png(32), true, 16, 16, false, true, done)).width);
             }
             finally
             {
@@ -93,10 +97,14 @@ namespace AppSteroid.Tests
         [Fact]
         public void FailedDownloads_GiveNullAndFalse()
         {
-            string missing = "file://" + Path.Combine(Host.Folder, "missing.png");
-            bool? canLoadUrl = null;
-            Assert.Null(Host.Wait<Texture2D>(done => manager.TextureFromCacheOrDownloadOrMemory(missing, true, (texture, canLoad) => { canLoadUrl = canLoad; done(texture); })));
-            Assert.True(canLoadUrl);
+            string missing = "file://" + Path.Combine(Host.Folder, "missing.png"), empty = Path.Combine(Host.Folder, "empty.png");
+            File.WriteAllBytes(empty, new byte[0]);
+            foreach (string url in new[] { missing, "file://" + empty })
+            {
+                bool? canLoadUrl = null;
+                Assert.Null(Host.Wait<Texture2D>(done => manager.TextureFromCacheOrDownloadOrMemory(url, true, (texture, canLoad) => { canLoadUrl = canLoad; done(texture); })));
+                Assert.True(canLoadUrl);
+            }
             Assert.False(Host.Wait<bool>(done => manager.DownloadTextureToCache(missing, done)));
         }
 
@@ -135,7 +143,8 @@ namespace AppSteroid.Tests
             ResourceManager.SetTextureMaximumMemSizeMB(2);
             try
             {
-                string a = Png(512), b = Png(512), c = Png(512);
+                string a = Png(512), b = Png(512), c = Png(512), held = Png(4);
+                Texture2D textureHeld = Host.Wait<Texture2D>(done => manager.TextureFromCacheOrDownloadOrMemory(held, false, done));
                 Load(a);
                 manager.ReleaseTexture(a);
                 Texture2D textureB = Load(b);
@@ -144,6 +153,7 @@ namespace AppSteroid.Tests
                 Texture2D textureA = Load(a);
                 Assert.NotSame(textureB, Load(b));
                 Assert.Same(textureA, Load(a));
+                Assert.Same(textureHeld, Load(held));
 
                 Host.RunFor(2.1);
                 MemoryWarningReciever.ReceiveMemoryWarning();

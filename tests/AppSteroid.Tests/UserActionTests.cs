@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using Cyvanix.AppSteroid;
@@ -50,6 +51,10 @@ namespace AppSteroid.Tests
             Assert.Equal((FASUserAction.Type.SharedApp, shared.CreatedAt, "button"), (fetched.type, fetched.CreatedAt, fetched.ChosenComponentForSharing));
             Assert.Null(Host.Wait<UserAction, Error>(done => FASUserAction.FetchUserAction("missing", done)).Item1);
             Assert.Equal(new[] { "TappedAds-2", "SharedApp-1" }, FetchAllIds());
+
+            Restart();
+            File.WriteAllText((string)typeof(FASUserAction).GetField("UserActionFilePath", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null), "[{\"id\":");
+            Assert.Empty(FetchAllIds());
         }
 
         [Fact]
