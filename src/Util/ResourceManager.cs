@@ -6,7 +6,6 @@ using System.IO;
 using System;
 using System.Linq;
 using System.Threading;
-using LogLevelType = Cyvanix.AppSteroid.FASConfig.LogLevels;
 
 namespace Cyvanix.AppSteroid.Util {
 	public class ResourceManager : MonoBehaviour {
@@ -81,7 +80,7 @@ namespace Cyvanix.AppSteroid.Util {
 
 		private void OnReceiveMemoryWarning()
 		{
-			if (FASConfig.Instance.logLevel <= LogLevelType.Warning) {
+			if (FASConfig.Instance.logLevel <= FASConfig.LogLevels.Warning) {
 				Debug.LogWarning ("OnReceiveMemoryWarning of texture");
 			}
 			if (!memoryWarningProcessed) {
@@ -197,7 +196,7 @@ namespace Cyvanix.AppSteroid.Util {
 				Texture2D texture = new Texture2D (4, 4);
 				texture.Apply (mipmap, !readable);
 				if (!texture.LoadImage (fileData)) {
-					if (FASConfig.Instance.logLevel <= LogLevelType.Error) {
+					if (FASConfig.Instance.logLevel <= FASConfig.LogLevels.Error) {
 						Debug.LogError ("texture.LoadImage Error");
 					}
 					File.Delete (shrinkedFilePath);
@@ -225,7 +224,7 @@ namespace Cyvanix.AppSteroid.Util {
 					if (www.isError) {
 						currentThreadCount--;
 						loadingTextureUrls.Remove (shrinkedFilePath);
-						if (FASConfig.Instance.logLevel <= LogLevelType.Error) {
+						if (FASConfig.Instance.logLevel <= FASConfig.LogLevels.Error) {
 							Debug.LogError ("###### www.error : " + www.error);
 						}
 						if (www.error.IndexOf ("An SSL error") >= 0) {
@@ -248,7 +247,7 @@ namespace Cyvanix.AppSteroid.Util {
 							File.WriteAllBytes(saveFilePath, downloadedData);
 						}catch{
 							rewriteDone = true;
-							if (FASConfig.Instance.logLevel <= LogLevelType.Error) {
+							if (FASConfig.Instance.logLevel <= FASConfig.LogLevels.Error) {
 								Debug.LogError ("Chache saving error:" + saveFilePath);
 							}
 							Thread.Sleep(500);
@@ -312,7 +311,7 @@ namespace Cyvanix.AppSteroid.Util {
 						fileStream = new FileStream (shrinkedFilePath, FileMode.Open, FileAccess.Read);
 						isLocking = false;
 					} catch {
-						if (FASConfig.Instance.logLevel <= LogLevelType.Error) {
+						if (FASConfig.Instance.logLevel <= FASConfig.LogLevels.Error) {
 							Debug.LogError ("File in use... exception.");
 						}
 					} finally {
@@ -573,7 +572,7 @@ namespace Cyvanix.AppSteroid.Util {
 					}
 
 					ResourceManager.textureTotalMemSizeKB = ResourceManager.textureTotalMemSizeKB - sortedList [i].Value.memSizeKB;
-					if (FASConfig.Instance.logLevel <= LogLevelType.Debug) {
+					if (FASConfig.Instance.logLevel <= FASConfig.LogLevels.Debug) {
 						Debug.Log ("ReleaseOldTextures (" + textureDetails.texture.width + ", " + textureDetails.texture.height + ") size = " + ResourceManager.textureTotalMemSizeKB);
 					}
 					Destroy (textureDetails.texture);
