@@ -238,26 +238,26 @@ namespace Cyvanix.AppSteroid.Util {
 						yield break;
 					}
 
-					bool rewriteFlg = true;
-					bool rewriteDone = false;
+					bool isSaving = true;
+					bool saveFailed = false;
 					string saveFilePath = ImageCache.CreateCachePath(FASUtility.UrlToHash(url));
 					byte[] downloadedData = www.downloadHandler.data;
 					Thread thread = new Thread(delegate(){
 						try{
 							File.WriteAllBytes(saveFilePath, downloadedData);
 						}catch{
-							rewriteDone = true;
+							saveFailed = true;
 							if (FASConfig.Instance.logLevel <= FASConfig.LogLevels.Error) {
 								Debug.LogError ("Chache saving error:" + saveFilePath);
 							}
 							Thread.Sleep(500);
 						}finally{
-							rewriteFlg = false;
+							isSaving = false;
 						}
 					});
 					thread.Start();
 
-					while(rewriteFlg) {
+					while(isSaving) {
 						yield return 1;
 					}
 
@@ -266,7 +266,7 @@ namespace Cyvanix.AppSteroid.Util {
 
 					Resources.UnloadUnusedAssets();
 
-					if (rewriteDone) {
+					if (saveFailed) {
 						currentThreadCount--;
 						callback (null, true);
 						loadingTextureUrls.Remove (shrinkedFilePath);
