@@ -420,30 +420,28 @@ namespace Cyvanix.AppSteroid.Util {
 			loadingTextureUrls.Add (url);
 
 
-			string _url = url;
-			string fileName = FASUtility.UrlToHash (_url);
+			string fileName = FASUtility.UrlToHash (url);
 			bool isDownload = false;
 			if (ImageCache.IsExist (fileName)) {
-				_url = "file://" + ImageCache.GetFullPath (fileName);
 				Texture2D texture = new Texture2D (4, 4);
 				texture.Apply (mipmap, !readable);
 
 				string loadPath = ImageCache.GetFullPath(fileName);
 
-			byte[] data = null;
+				byte[] data = null;
 				bool loaded = false;
 				new Thread (delegate() {
 					data = File.ReadAllBytes(loadPath);
 					loaded = true;
 				}).Start ();
 				while (!loaded) {
-			yield return 1;
-			}
+					yield return 1;
+				}
 
 				texture.LoadImage (data);
 
 
-			TextureDetails textureDetail = SetTextureDetails(texture, url, autoRelease);
+				TextureDetails textureDetail = SetTextureDetails(texture, url, autoRelease);
 				callback (textureDetail.texture, true);
 				loadingTextureUrls.Remove (url);
 				yield break;
@@ -451,7 +449,7 @@ namespace Cyvanix.AppSteroid.Util {
 				isDownload = true;
 			}
 
-			WWW www = new WWW (_url);
+			WWW www = new WWW (url);
 			yield return www;
 
 			if (string.IsNullOrEmpty (www.error) && www.bytes.Length > 0) {
