@@ -255,8 +255,7 @@ namespace Cyvanix.AppSteroid {
                 return false;
             }
 
-            bool isLoggedIn = FAS.Instance.Client.AccessToken.IsValid ();
-            return isLoggedIn;
+            return FAS.Instance.Client.AccessToken.IsValid ();
         }
 
         /**

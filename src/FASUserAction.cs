@@ -166,7 +166,7 @@ namespace Cyvanix.AppSteroid
                     meta.PerPage = PerPage;
                     // The page count rounds up. For example, 26 notices give 2 pages, and 0
                     // notices give 0.
-                    meta.TotalPages = (uint)Mathf.CeilToInt ((float)meta.TotalCount / (float)PerPage);
+                    meta.TotalPages = (uint)Mathf.CeilToInt ((float)meta.TotalCount / PerPage);
                     meta.CurrentPage = page;
                     // NextPage is null on the last page, and also whenever page is at or past
                     // TotalPages.
@@ -179,10 +179,9 @@ namespace Cyvanix.AppSteroid
                     int count = Mathf.Min ((int)PerPage, userActions.Count - startIndex);
 
                     Cyvanix.AppSteroid.Util.Dispatcher.Invoke(() => {
-                    callback(count > 0 ? userActions.GetRange (startIndex, count) : new List<UserAction> (), meta, null);
+                        callback(count > 0 ? userActions.GetRange (startIndex, count) : new List<UserAction> (), meta, null);
                     });
                 }
-                return;
             }).Start();
         }
 

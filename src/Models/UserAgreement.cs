@@ -24,7 +24,6 @@ namespace Cyvanix.AppSteroid.Models {
 				// A non-null "error" field takes priority, and the whole body is parsed as an
 				// Error.
 				if (dict ["error"] != null) {
-					instance = null;
 					error = Error.ParseJson (json);
 					return null;
 				} else {

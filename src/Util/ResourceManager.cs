@@ -116,7 +116,7 @@ namespace Cyvanix.AppSteroid.Util {
 		public void TextureFromCacheOrDownloadOrMemory(string url, bool autoRelease, System.Action<Texture2D> callback) {
 			TextureFromCacheOrDownloadOrMemory (url, autoRelease, delegate(Texture2D tex, bool b) {
 				callback(tex);
-					});
+			});
 		}
 
 		public void TextureFromCacheOrDownloadOrMemory (string url, bool autoRelease, TextureLoadedCallback callback) {
